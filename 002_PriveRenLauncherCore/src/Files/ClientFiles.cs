@@ -49,7 +49,11 @@ namespace PriveRen.Launcher.Core.Files
             (await GetUpdateInfoAsync(filesUrl).ConfigureAwait(false))
                 .Version != (await GetLocalUpdateInfoAsync(baseDirectory).ConfigureAwait(false)).Version;
 
-        public async Task<bool> InstallOrUpdateAsync(string baseDirectory, string filesUrl, IProgress<FilesProgress> progress, AsyncManualResetEvent manualResetEvent = null)
+        // The launcher's own folder is updated like the client's, from its own file list.
+        public Task<bool> UpdateLauncherAsync(string baseDirectory, string filesUrl, IProgress<FilesProgress> progress, AsyncManualResetEvent manualResetEvent = null) =>
+            UpdateClientAsync(baseDirectory, filesUrl, progress, manualResetEvent);
+
+        public async Task<bool> UpdateClientAsync(string baseDirectory, string filesUrl, IProgress<FilesProgress> progress, AsyncManualResetEvent manualResetEvent = null)
         {
             // OneDrive folders break the update, so the cache is placed in the temp folder when
             // the working folder lies in OneDrive.
@@ -102,7 +106,7 @@ namespace PriveRen.Launcher.Core.Files
             var updateInfo = await GetUpdateInfoAsync(filesUrl).ConfigureAwait(false);
             var localInfo = await GetLocalUpdateInfoAsync(baseDirectory).ConfigureAwait(false);
             // Equal version strings skip all file checks, so a damaged install is only repaired by
-            // CheckFilesAsync, which rebuilds files.json first.
+            // VerifyFilesAsync, which rebuilds files.json first.
             if (updateInfo.Version == localInfo.Version)
             {
                 progress.Report(new FilesProgress {
@@ -554,13 +558,13 @@ namespace PriveRen.Launcher.Core.Files
             return true;
         }
 
-        public async Task<bool> CheckFilesAsync(string baseDirectory, string baseUrl, IProgress<FilesProgress> progress, AsyncManualResetEvent manualResetEvent = null)
+        public async Task<bool> VerifyFilesAsync(string baseDirectory, string baseUrl, IProgress<FilesProgress> progress, AsyncManualResetEvent manualResetEvent = null)
         {
             progress.Report(new FilesProgress {
                 step = FilesProgress.Step.EnumeratingFiles
             });
 
-            // Rebuilds the local files.json from the files on disk so that InstallOrUpdateAsync
+            // Rebuilds the local files.json from the files on disk so that UpdateClientAsync
             // compares real hashes.
             await UpdateInfo.ForDirectoryAsync(
                 baseDirectory,
@@ -575,7 +579,7 @@ namespace PriveRen.Launcher.Core.Files
                 manualResetEvent: manualResetEvent
             ).ConfigureAwait(false);
 
-            return await InstallOrUpdateAsync(baseDirectory, baseUrl, progress, manualResetEvent).ConfigureAwait(false);
+            return await UpdateClientAsync(baseDirectory, baseUrl, progress, manualResetEvent).ConfigureAwait(false);
         }
 
         // Methods

@@ -39,7 +39,7 @@ namespace PriveRen.Launcher.Core.Tunnel
                         try
                         {
                             var webSocketStream = new WebSocketBinaryStream(webSocketClient);
-                            await webSocketClient.ConnectAsync(new Uri("ws://relay.example:2095"), CancellationToken.None).ConfigureAwait(false);
+                            await webSocketClient.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("PRIVEREN_RELAY") ?? "ws://relay.example:2095"), CancellationToken.None).ConfigureAwait(false);
                             var copyTask1 = webSocketStream.CopyToAsync(stream);
                             var copyTask2 = stream.CopyToAsync(webSocketStream);
                             await Task.WhenAny(copyTask1, copyTask2).ConfigureAwait(false);

@@ -1,0 +1,26 @@
+namespace PriveRen.Launcher.Files
+{
+    public struct FilesProgress
+    {
+        public Step step;
+        public long current;
+        public long total;
+
+        public enum Step
+        {
+            CheckingForUpdate,
+            EnumeratingFiles,
+            CheckingFiles,
+            Downloading,
+            Decompressing,
+            Deleting,
+            Finished,
+            Error,
+
+            // The names HomeViewModel reads for the same steps.
+            Scanning = CheckingFiles,
+            Done = Finished,
+            DownloadError = Error
+        }
+    }
+}

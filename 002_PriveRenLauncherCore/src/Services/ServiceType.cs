@@ -1,0 +1,8 @@
+namespace PriveRen.Launcher.Core.Services
+{
+    public enum ServiceType
+    {
+        TeraApi,
+        PriveRen
+    }
+}
