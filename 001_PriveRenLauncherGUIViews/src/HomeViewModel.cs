@@ -51,7 +51,7 @@ public partial class HomeViewModel : ObservableObject
     /// threads.
     /// </summary>
     private readonly object actionUpdateLock = new();
-    private static readonly string _baseUrl = "https://game-portal.example";
+    public static readonly string _baseUrl = Environment.GetEnvironmentVariable("PRIVEREN_URL") ?? "https://game-portal.example";
     private FilesProgress _latestProgress;
     private long _downloadSpeed;
     private long _downloadedBytes;
@@ -423,9 +423,16 @@ public partial class HomeViewModel : ObservableObject
 
     private async Task UpdateLauncherAsync()
     {
+        // Set during the self-update, so pausing is not offered while the launcher updates itself.
+        LauncherUpdating = true;
         bool result = await DoFilesOperationAsync(_launcher.Files.UpdateLauncherAsync, ".", _baseUrl + "/api/launcher");
         // Cleared after the self-update, so pausing is allowed for later client downloads.
         LauncherUpdating = false;
+        // New launcher files take effect in a new process.
+        if (result)
+        {
+            await Restart();
+        }
     }
 
     private async Task UpdateClientAsync()

@@ -10,8 +10,8 @@ namespace PriveRen.Launcher.GUI.Views
         private bool ClickAwayClose = false;
 
         /// <summary>
-        /// Set only by the Yes and No buttons. A click-away close returns whatever value the last
-        /// popup left here.
+        /// Cleared when a yes/no popup opens and set by the Yes and No buttons, so a click-away
+        /// close answers no.
         /// </summary>
         private bool IsYes = false;
 
@@ -62,6 +62,7 @@ namespace PriveRen.Launcher.GUI.Views
             this.NoBT.Content = No;
             this.PopupHost.IsVisible = true;
 
+            IsYes = false;
             MethodLock = true;
             while (MethodLock)
             {
@@ -69,7 +70,7 @@ namespace PriveRen.Launcher.GUI.Views
             }
 
             this.PopupHost.IsVisible = false;
-            // This is false after a click-away close only if no earlier popup set it to true.
+            // A click-away close leaves this false.
             return IsYes;
         }
     }
