@@ -16,7 +16,7 @@ if [ ! -d run/portal ]; then
   head -c 8M /dev/urandom > run/portal/client/S1Game/CookedPC/Textures.gpk
 fi
 
-dotnet stubs/Portal/bin/Debug/net10.0/Portal.dll --urls "$url" --data run/portal --bytesPerSecond 524288 &
+dotnet stubs/Portal/bin/Debug/net10.0/Portal.dll --urls "$url" --data run/portal --Logging:LogLevel:Default=Warning --bytesPerSecond 524288 &
 portal=$!
 trap 'kill $portal' EXIT
 until curl -s -o /dev/null "$url/api/launcher"; do sleep 0.5; done
