@@ -32,7 +32,7 @@ public static class PortalApp
     {
         var app = WebApplication.CreateBuilder(args).Build();
         var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
-        var accessLifetime = TimeSpan.FromSeconds(app.Configuration.GetValue("tokenSeconds", 300));
+        var accessLifetime = TimeSpan.FromSeconds(app.Configuration.GetValue("tokenSeconds", 60));
         var bytesPerSecond = app.Configuration.GetValue("bytesPerSecond", 0);
         var tokens = new ConcurrentDictionary<string, Token>();
         var failedLogins = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
