@@ -101,9 +101,10 @@ public class WindowTests
         await Stand.Until(() => model.AllowProgressPause && model.ProgressText.Contains('/'), "the download");
         model.ResumePauseDownload();
         Assert.Equal("Resume", model.ActionButtonText);
-        await Task.Delay(400);
+        // Reads and reports already under way when the pause came may still land.
+        await Task.Delay(1000);
         var pausedAt = model.ProgressValue;
-        await Task.Delay(600);
+        await Task.Delay(1000);
         Assert.Equal(pausedAt, model.ProgressValue);
         Assert.True(pausedAt < 100);
 
