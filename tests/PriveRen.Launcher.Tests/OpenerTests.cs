@@ -44,9 +44,8 @@ public class OpenerTests : IDisposable
     [AvaloniaFact]
     public async Task Menus_OpenTheToolboxTheGameFolderAndTheWebsite()
     {
+        // Nothing else lays out the toolbox in the stand's fresh folder.
         var toolbox = Path.Combine(Stand.Root, "Toolbox/Binaries");
-        if (Directory.Exists(toolbox))
-            Directory.Delete(toolbox, true);
         await Stand.LogInAsync("player");
         var (view, model) = Stand.Open();
         await Stand.Until(() => model.AccountName == "Player" && model.SelectedAction is ActionOption.Install or ActionOption.Ready, "the client check");
