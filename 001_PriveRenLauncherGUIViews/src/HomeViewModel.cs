@@ -235,8 +235,13 @@ public partial class HomeViewModel : ObservableObject
                     return; // Prevent running if something else changed the action
                 }
 
-                // Re-check files before launching
+                // Re-check files before launching. An update found there leaves Update or Install
+                // instead of Ready, and the game is not started.
                 await CheckForClientUpdatesAsync();
+                if (SelectedAction != ActionOption.Ready)
+                {
+                    return;
+                }
 
                 // If user is not logged in, show login instead of running
                 if (!await _launcher.AccountManager.IsLoggedInAsync())

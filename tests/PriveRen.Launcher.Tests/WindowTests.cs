@@ -165,6 +165,21 @@ public class WindowTests
         model.CloseCommand();
         Assert.Equal("Game is still running, please close it first.", await Stand.ClosePopupAsync(view));
         await Stand.Until(() => model.SelectedAction == ActionOption.Ready, "the game to exit");
+
+        // A client update served since the last check: Play offers Update and starts no game.
+        var patch = Path.Combine(Stand.Data, "client/S1Game/Patch.txt");
+        File.WriteAllText(patch, "new client file");
+        try
+        {
+            model.ActionButtonPressed();
+            await Stand.Until(() => model.SelectedAction != ActionOption.Ready, "the check before the start");
+            await Task.Delay(500);
+            Assert.Equal(ActionOption.Update, model.SelectedAction);
+        }
+        finally
+        {
+            File.Delete(patch);
+        }
         view.Close();
     }
 }
