@@ -35,18 +35,38 @@ public class PlayTests
     }
 
     [Fact]
-    public async Task Tunnel_CarriesBytesThroughTheRelay()
+    public async Task Tunnel_CarriesBytesThroughTheRelay_ForEachConnection_AndClosesOnesItCannotCarry()
     {
         using var game = await LaunchAsync();
         var port = (int) ServerList.Parser.ParseFrom(game.HandleMessage(5, new byte[4]).Value.Data).Servers[0].Port;
 
-        using var connection = new TcpClient();
-        await connection.ConnectAsync(IPAddress.Loopback, port);
-        var sent = Encoding.ASCII.GetBytes("game traffic");
-        await connection.GetStream().WriteAsync(sent);
-        var received = new byte[sent.Length];
-        await connection.GetStream().ReadExactlyAsync(received).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+        async Task<TcpClient> CarriedAsync()
+        {
+            var connection = new TcpClient();
+            await connection.ConnectAsync(IPAddress.Loopback, port);
+            var sent = Encoding.ASCII.GetBytes("game traffic");
+            await connection.GetStream().WriteAsync(sent);
+            var received = new byte[sent.Length];
+            await connection.GetStream().ReadExactlyAsync(received).AsTask().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(sent, received);
+            return connection;
+        }
+        // A second connection is carried while the first is still open.
+        using var first = await CarriedAsync();
+        using var second = await CarriedAsync();
 
-        Assert.Equal(sent, received);
+        // A relay that refuses the WebSocket: the game's connection is closed, not left open.
+        var relay = Environment.GetEnvironmentVariable("PRIVEREN_RELAY");
+        Environment.SetEnvironmentVariable("PRIVEREN_RELAY", relay + "/missing");
+        try
+        {
+            using var refused = new TcpClient();
+            await refused.ConnectAsync(IPAddress.Loopback, port);
+            Assert.Equal(0, await refused.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PRIVEREN_RELAY", relay);
+        }
     }
 }

@@ -33,23 +33,39 @@ namespace PriveRen.Launcher.Core.Tunnel
                     try
                     {
                         var client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                        client.NoDelay = true;
-                        var stream = client.GetStream();
-                        var webSocketClient = new ClientWebSocket();
-                        try
+                        // Each session runs on its own task, so the next connection is accepted at once.
+                        _ = Task.Run(async () =>
                         {
-                            var webSocketStream = new WebSocketBinaryStream(webSocketClient);
-                            await webSocketClient.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("PRIVEREN_RELAY") ?? "ws://relay.example:2095"), CancellationToken.None).ConfigureAwait(false);
-                            var copyTask1 = webSocketStream.CopyToAsync(stream);
-                            var copyTask2 = stream.CopyToAsync(webSocketStream);
-                            await Task.WhenAny(copyTask1, copyTask2).ConfigureAwait(false);
-                            if (copyTask2.IsCompleted)
-                                await webSocketClient.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
-                        }
-                        finally
-                        {
-                            webSocketClient.Dispose();
-                        }
+                            try
+                            {
+                                client.NoDelay = true;
+                                var stream = client.GetStream();
+                                var webSocketClient = new ClientWebSocket();
+                                try
+                                {
+                                    var webSocketStream = new WebSocketBinaryStream(webSocketClient);
+                                    await webSocketClient.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("PRIVEREN_RELAY") ?? "ws://relay.example:2095"), CancellationToken.None).ConfigureAwait(false);
+                                    var copyTask1 = webSocketStream.CopyToAsync(stream);
+                                    var copyTask2 = stream.CopyToAsync(webSocketStream);
+                                    await Task.WhenAny(copyTask1, copyTask2).ConfigureAwait(false);
+                                    if (copyTask2.IsCompleted)
+                                        await webSocketClient.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
+                                }
+                                finally
+                                {
+                                    webSocketClient.Dispose();
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                logger.LogError(ex, "WebSocket tunnel exception");
+                            }
+                            finally
+                            {
+                                // Closes the game's connection and its stream too.
+                                client.Dispose();
+                            }
+                        });
                     }
                     catch (Exception ex)
                     {
