@@ -392,7 +392,9 @@ namespace PriveRen.Launcher.Core.Files
                                     if (fileStream.Length >= file.Size)
                                         fileStream.SetLength(0);
 
-                                    var fileProgress = new Progress<long>(bytesCopied =>
+                                    // Reports are handled one at a time, and all of them before the
+                                    // block ends, so a retry subtracts this attempt's whole sum.
+                                    await using var fileProgress = new OrderedProgress<long>(bytesCopied =>
                                     {
                                         if (bytesCopied < 0)
                                         {
