@@ -22,5 +22,5 @@ trap 'kill $portal' EXIT
 until curl -s -o /dev/null "$url/api/launcher"; do sleep 0.5; done
 
 cd run/Launcher
-PRIVEREN_URL=$url PRIVEREN_RELAY=${url/http/ws}/relay "$root/001_PriveRenLauncherGUIViews/bin/Debug/net10.0/PriveRen.Launcher.GUI" &
+PRIVEREN_URL=$url PRIVEREN_RELAY=${url/http/ws}/relay "$root/PriveRen.Launcher.GUI/bin/Debug/net10.0/PriveRen.Launcher.GUI" &
 wait $portal
