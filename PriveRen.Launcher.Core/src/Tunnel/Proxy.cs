@@ -45,10 +45,10 @@ namespace PriveRen.Launcher.Core.Tunnel
                                 {
                                     var webSocketStream = new WebSocketBinaryStream(webSocketClient);
                                     await webSocketClient.ConnectAsync(new Uri(Environment.GetEnvironmentVariable("PRIVEREN_RELAY") ?? "ws://relay.example:2095"), CancellationToken.None).ConfigureAwait(false);
-                                    var copyTask1 = webSocketStream.CopyToAsync(stream);
-                                    var copyTask2 = stream.CopyToAsync(webSocketStream);
-                                    await Task.WhenAny(copyTask1, copyTask2).ConfigureAwait(false);
-                                    if (copyTask2.IsCompleted)
+                                    var relayToGameTask = webSocketStream.CopyToAsync(stream);
+                                    var gameToRelayTask = stream.CopyToAsync(webSocketStream);
+                                    await Task.WhenAny(relayToGameTask, gameToRelayTask).ConfigureAwait(false);
+                                    if (gameToRelayTask.IsCompleted)
                                         await webSocketClient.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).ConfigureAwait(false);
                                 }
                                 finally
