@@ -19,8 +19,6 @@ using PriveRen.Launcher.Core.Exceptions;
 
 using Process = System.Diagnostics.Process;
 
-using Math = System.Math;
-
 namespace PriveRen.Launcher.Core.Files
 {
     internal class ClientFiles : IClientFiles
@@ -129,14 +127,14 @@ namespace PriveRen.Launcher.Core.Files
             foreach (var process in Process.GetProcesses())
             {
                 if (process.ProcessName != _teraProcessName)
-                    continue; // process
+                    continue;
 
                 var fileNameBuffer = new StringBuilder(4096);
 
                 try
                 {
                     if (GetModuleFileNameEx(process.Handle, IntPtr.Zero, fileNameBuffer, 4096) == 0)
-                        continue; // process
+                        continue;
                 }
                 catch (Exception)
                 {
@@ -255,15 +253,15 @@ namespace PriveRen.Launcher.Core.Files
             var cts = new CancellationTokenSource();
             var lockedFiles = new ConcurrentBag<string>();
 
-            var downloadSemaphore = new SemaphoreSlim(1, 1);
-            var downloadGzSemaphore = new SemaphoreSlim(1, 1);
+            var largeFileSemaphore = new SemaphoreSlim(1, 1);
+            var smallFileSemaphore = new SemaphoreSlim(1, 1);
 
-            var updatedFiles = new LinkedList<UpdateFileInfo>(filesToDownload.OrderBy(file => file.Size));
+            var filesLeftToDownload = new LinkedList<UpdateFileInfo>(filesToDownload.OrderBy(file => file.Size));
             var serverIndex = 0;
 
             try
             {
-                Task loadFileTask = null, loadFileSizeTask = null;
+                Task largeFileSlotTask = null, smallFileSlotTask = null;
                 var tasks = new Queue<Task>();
 
                 while (true)
@@ -274,15 +272,15 @@ namespace PriveRen.Launcher.Core.Files
                         break;
                     }
 
-                    if (updatedFiles.Count == 0)
+                    if (filesLeftToDownload.Count == 0)
                     {
                         while (tasks.Count > 0)
                             await tasks.Dequeue().ConfigureAwait(false);
 
-                        if (loadFileTask != null)
-                            await loadFileTask;
-                        if (loadFileSizeTask != null)
-                            await loadFileSizeTask;
+                        if (largeFileSlotTask != null)
+                            await largeFileSlotTask;
+                        if (smallFileSlotTask != null)
+                            await smallFileSlotTask;
 
                         break;
                     }
@@ -291,10 +289,10 @@ namespace PriveRen.Launcher.Core.Files
                     // the other the smallest. Each slot's wait task is created only when the
                     // previous one was consumed, so an unconsumed wait carries over to the next
                     // loop pass.
-                    loadFileTask ??= downloadSemaphore.WaitAsync();
-                    loadFileSizeTask ??= downloadGzSemaphore.WaitAsync();
+                    largeFileSlotTask ??= largeFileSemaphore.WaitAsync();
+                    smallFileSlotTask ??= smallFileSemaphore.WaitAsync();
 
-                    var loadTask = await Task.WhenAny(loadFileTask, loadFileSizeTask).ConfigureAwait(false);
+                    var loadTask = await Task.WhenAny(largeFileSlotTask, smallFileSlotTask).ConfigureAwait(false);
                     await loadTask;
 
                     // Only finished tasks at the head of the queue are collected; on the first
@@ -330,21 +328,21 @@ namespace PriveRen.Launcher.Core.Files
                     SemaphoreSlim semaphore;
 
                     // The slot that became free decides which end of the size-ordered list is
-                    // taken: downloadSemaphore takes Last (largest), downloadGzSemaphore takes
+                    // taken: largeFileSemaphore takes Last (largest), smallFileSemaphore takes
                     // First (smallest).
-                    if (loadTask == loadFileTask)
+                    if (loadTask == largeFileSlotTask)
                     {
-                        file = updatedFiles.Last.Value;
-                        semaphore = downloadSemaphore;
-                        updatedFiles.RemoveLast();
-                        loadFileTask = null;
+                        file = filesLeftToDownload.Last.Value;
+                        semaphore = largeFileSemaphore;
+                        filesLeftToDownload.RemoveLast();
+                        largeFileSlotTask = null;
                     }
                     else
                     {
-                        file = updatedFiles.First.Value;
-                        semaphore = downloadGzSemaphore;
-                        updatedFiles.RemoveFirst();
-                        loadFileSizeTask = null;
+                        file = filesLeftToDownload.First.Value;
+                        semaphore = smallFileSemaphore;
+                        filesLeftToDownload.RemoveFirst();
+                        smallFileSlotTask = null;
                     }
 
                     var downloadPath = Path.Combine(cacheDir, file.Path);
@@ -361,7 +359,7 @@ namespace PriveRen.Launcher.Core.Files
                         // The slot is released once, either right after the body is downloaded or
                         // in finally; the flag stops a retry or the finally block from releasing
                         // it a second time, which would let a third download run.
-                        var isReleasedDownloadGzSemaphore = false;
+                        var isSemaphoreReleased = false;
                         var maxRetries = 3;
 
                         while (true)
@@ -420,10 +418,10 @@ namespace PriveRen.Launcher.Core.Files
                                     await DownloadAsync(fileStream, $"{baseUrl}{file.Path}", fileProgress, manualResetEvent).ConfigureAwait(false);
                                 }
 
-                                if (!isReleasedDownloadGzSemaphore)
+                                if (!isSemaphoreReleased)
                                 {
                                     semaphore.Release();
-                                    isReleasedDownloadGzSemaphore = true;
+                                    isSemaphoreReleased = true;
                                 }
 
                                 if (File.Exists(filePath))
@@ -488,10 +486,10 @@ namespace PriveRen.Launcher.Core.Files
                             }
                             finally
                             {
-                                if (!isReleasedDownloadGzSemaphore)
+                                if (!isSemaphoreReleased)
                                 {
                                     semaphore.Release();
-                                    isReleasedDownloadGzSemaphore = true;
+                                    isSemaphoreReleased = true;
                                 }
                             }
                         }
@@ -502,8 +500,8 @@ namespace PriveRen.Launcher.Core.Files
             {
                 // Locked old files are recorded even when downloading fails, so the next launch
                 // can remove them.
-                downloadSemaphore.Dispose();
-                downloadGzSemaphore.Dispose();
+                largeFileSemaphore.Dispose();
+                smallFileSemaphore.Dispose();
 
                 if (lockedFiles.Count > 0)
                     File.AppendAllLines(filesToDeleteFile, lockedFiles);
