@@ -486,8 +486,8 @@ public partial class HomeViewModel : ObservableObject
             // A default progress value first resets the bar before the update check runs.
             UpdateProgress(new FilesProgress());
 
-            bool updated = await _launcher.Files.IsUpdateAvailableAsync(_teraPath, _baseUrl + "/api/download/clientfiles");
-            if (updated)
+            bool updateAvailable = await _launcher.Files.IsUpdateAvailableAsync(_teraPath, _baseUrl + "/api/download/clientfiles");
+            if (updateAvailable)
             {
                 // An existing installation is offered Update. A missing one is offered Install.
                 SelectedAction = _launcher.Files.IsInstalled(_teraPath) ? ActionOption.Update : ActionOption.Install;
@@ -596,7 +596,7 @@ public partial class HomeViewModel : ObservableObject
                     // Calculate the downloaded bytes
                     _downloadedBytes = progress.current;
                     // Decimal division throws when total is zero. The catch below logs that case.
-                    decimal downloadPercent = ((decimal)progress.current * 100) / (decimal)progress.total;
+                    decimal downloadPercent = ((decimal)progress.current * 100) / progress.total;
                     string downloadText = $"{FormatBytes(progress.current)}/{FormatBytes(progress.total)}";
                     // Display the download status and speed
                     if (_downloadSpeed != 0)
