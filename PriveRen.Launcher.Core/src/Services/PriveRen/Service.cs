@@ -180,9 +180,8 @@ namespace PriveRen.Launcher.Core.Services.PriveRen
 
         public async Task<List<ServerInfo>> GetServerListAsync()
         {
-            var encoding = System.Text.Encoding.UTF8;
             var json = await _client.SlsAsync().ConfigureAwait(false);
-            using var stream = new MemoryStream(encoding.GetBytes(json));
+            using var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json));
             return TeraApi.Service.DeserializeServerList(stream);
         }
 
