@@ -91,7 +91,7 @@ public class FilesRulesTests
         await using (var progress = new OrderedProgress<FilesProgress>(report => steps.Add(report.step)))
             await Stand.NewLauncher().Files.VerifyFilesAsync(Stand.Tera, Stand.ClientList, progress);
 
-        Assert.Contains(FilesProgress.Step.Scanning, steps);
-        Assert.Equal(FilesProgress.Step.Done, steps[^1]);
+        Assert.Contains(FilesProgress.Step.CheckingFiles, steps);
+        Assert.Equal(FilesProgress.Step.Finished, steps[^1]);
     }
 }

@@ -15,12 +15,7 @@ namespace PriveRen.Launcher.Files
             Decompressing,
             Deleting,
             Finished,
-            Error,
-
-            // The names HomeViewModel reads for the same steps.
-            Scanning = CheckingFiles,
-            Done = Finished,
-            DownloadError = Error
+            Error
         }
     }
 }

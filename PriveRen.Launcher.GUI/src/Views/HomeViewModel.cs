@@ -493,8 +493,8 @@ public partial class HomeViewModel : ObservableObject
                 SelectedAction = _launcher.Files.IsInstalled(_teraPath) ? ActionOption.Update : ActionOption.Install;
                 return;
             }
-            // Reaching Done sets the state to Ready and hides the progress bar.
-            UpdateProgress(new FilesProgress() { step = FilesProgress.Step.Done });
+            // Reaching Finished sets the state to Ready and hides the progress bar.
+            UpdateProgress(new FilesProgress() { step = FilesProgress.Step.Finished });
 
         }
         catch (Exception e)
@@ -564,7 +564,7 @@ public partial class HomeViewModel : ObservableObject
         {
             switch (progress.step)
             {
-                case FilesProgress.Step.Scanning:
+                case FilesProgress.Step.CheckingFiles:
                     Instance.ChangeBlur(false);
                     // When total is zero this float division gives NaN or infinity instead of
                     // throwing.
@@ -612,13 +612,13 @@ public partial class HomeViewModel : ObservableObject
                     SelectedAction = ActionOption.FileChecking;
                     ProgressValue = progress.current * 100.0 / progress.total;
                     break;
-                case FilesProgress.Step.Done:
+                case FilesProgress.Step.Finished:
                     ProgressEnabled = false;
                     ProgressText = "";
                     ProgressValue = 0;
                     SelectedAction = ActionOption.Ready;
                     break;
-                case FilesProgress.Step.DownloadError:
+                case FilesProgress.Step.Error:
                     Instance.ChangeBlur(false);
                     ProgressText = "Error while downloading, check your internet connection";
                     break;
